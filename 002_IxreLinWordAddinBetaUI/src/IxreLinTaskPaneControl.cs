@@ -220,7 +220,10 @@ namespace IxreLin.WordAddin.Beta.UI
 
         public static Uri ResolveWebAppUri()
         {
-            if (!Uri.TryCreate(WebAppUrl, UriKind.Absolute, out var candidate))
+            // IXRELIN_VSTO_WEB_APP_URL, when set, replaces the production address; the same
+            // checks then apply to whichever candidate is taken.
+            var configured = Environment.GetEnvironmentVariable(EnvironmentVariable);
+            if (!Uri.TryCreate(string.IsNullOrWhiteSpace(configured) ? WebAppUrl : configured.Trim(), UriKind.Absolute, out var candidate))
             {
                 throw new InvalidOperationException("The IxreLin VSTO web application URL is invalid.");
             }

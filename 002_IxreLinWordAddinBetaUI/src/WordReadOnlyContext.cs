@@ -2653,6 +2653,53 @@ namespace IxreLin.WordAddin.Beta.UI
         }
 
         /// <summary>
+        /// Finds the note that carries the tag: first the note whose reference mark holds the
+        /// tag's hidden bookmark, then the note whose body field carries the tag, then the note
+        /// whose body holds the tag's marker. Null means no note carries it.
+        /// </summary>
+        private static CitationNoteAnchor CitationNoteAnchorByTag(
+            Word.Document document,
+            string wordAnchorTag)
+        {
+            string bookmarkName = CitationNoteBookmarkName(wordAnchorTag);
+            if (CitationBookmarkExists(document, bookmarkName))
+            {
+                int bookmarkStart = document.Bookmarks[bookmarkName].Range.Start;
+                foreach (Word.Footnote note in document.Footnotes)
+                {
+                    if (note.Reference.Start == bookmarkStart)
+                    {
+                        return new CitationNoteAnchor(note);
+                    }
+                }
+                foreach (Word.Endnote note in document.Endnotes)
+                {
+                    if (note.Reference.Start == bookmarkStart)
+                    {
+                        return new CitationNoteAnchor(note);
+                    }
+                }
+            }
+            return CitationNoteAnchorByField(document, wordAnchorTag) ??
+                CitationNoteAnchorByBodyMarker(document, wordAnchorTag);
+        }
+
+        /// <summary>
+        /// Removes the tag's hidden bookmark when it exists, so that CreateCitationNoteBookmark
+        /// can attach the name again.
+        /// </summary>
+        private static void DeleteCitationNoteBookmark(
+            Word.Document document,
+            string wordAnchorTag)
+        {
+            string bookmarkName = CitationNoteBookmarkName(wordAnchorTag);
+            if (CitationBookmarkExists(document, bookmarkName))
+            {
+                document.Bookmarks[bookmarkName].Delete();
+            }
+        }
+
+        /// <summary>
         /// Finds the single footnote or endnote whose body fields carry the tag in a citation or
         /// identity payload. Two matches across both collections throw instead of picking one.
         /// </summary>
