@@ -49,7 +49,7 @@ namespace OfficeStandIn
 
         public TabControl Ribbon { get; }
 
-        public object GetService(Type serviceType)
+        object IServiceProvider.GetService(Type serviceType)
         {
             return serviceType == typeof(Word.Application) ? application : null;
         }

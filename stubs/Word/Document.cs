@@ -64,7 +64,8 @@ namespace Microsoft.Office.Interop.Word
         public Document Open(string fileName)
         {
             string fullName = System.IO.Path.GetFullPath(fileName);
-            string text = File.ReadAllText(fullName, Encoding.UTF8).Replace("\r\n", "\n").TrimEnd('\n');
+            string text = File.ReadAllText(fullName, Encoding.UTF8).Replace("\r\n", "\n");
+            text = text.EndsWith("\n", StringComparison.Ordinal) ? text.Substring(0, text.Length - 1) : text;
             var document = new Document(System.IO.Path.GetFileName(fullName), fullName, text.Split('\n'));
             document.ReadOnly = (File.GetAttributes(fullName) & FileAttributes.ReadOnly) != 0;
             return Activate(document);
@@ -136,7 +137,7 @@ namespace Microsoft.Office.Interop.Word
             {
                 throw new InvalidOperationException("The document has never been saved; Word would ask for a file name.");
             }
-            File.WriteAllText(FullName, Main.Text.ToString().TrimEnd('\r').Replace("\r", "\n") + "\n", new UTF8Encoding(false));
+            File.WriteAllText(FullName, Main.Text.ToString().Replace("\r", "\n"), new UTF8Encoding(false));
             Saved = true;
         }
 
