@@ -74,7 +74,7 @@ namespace OfficeStandIn
                     {
                         var button = new Button { Text = (string)element.Attribute("label"), AutoSize = true, Name = (string)element.Attribute("id") };
                         string action = (string)element.Attribute("onAction");
-                        var control = new RibbonControl((string)element.Attribute("id"), (string)element.Attribute("tag"));
+                        var control = new RibbonControl((string)element.Attribute("id"));
                         button.Click += (sender, e) => extensibility.GetType().GetMethod(action).Invoke(extensibility, new object[] { control });
                         buttons.Controls.Add(button);
                     }
@@ -97,15 +97,12 @@ namespace OfficeStandIn
 
         private sealed class RibbonControl : IRibbonControl
         {
-            public RibbonControl(string id, string tag)
+            public RibbonControl(string id)
             {
                 Id = id;
-                Tag = tag;
             }
 
             public string Id { get; }
-            public object Context => null;
-            public string Tag { get; }
         }
     }
 }

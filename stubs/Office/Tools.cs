@@ -18,10 +18,7 @@ namespace Microsoft.VisualStudio.Tools.Applications.Runtime
     {
         public StartupObjectAttribute(int index)
         {
-            Index = index;
         }
-
-        public int Index { get; }
     }
 }
 
@@ -35,8 +32,6 @@ namespace Microsoft.Office.Core
     public interface IRibbonControl
     {
         string Id { get; }
-        object Context { get; }
-        string Tag { get; }
     }
 }
 
@@ -164,15 +159,13 @@ namespace Microsoft.Office.Tools
         internal CustomTaskPane(Control window, UserControl control, string title)
         {
             Control = control;
-            Title = title;
             panel = new Panel { Dock = DockStyle.Right, Visible = false, BorderStyle = BorderStyle.FixedSingle };
             panel.Controls.Add(control);
             panel.Controls.Add(new Label { Text = title, Dock = DockStyle.Top, Height = 24, Font = new Font(SystemFonts.DefaultFont, FontStyle.Bold) });
             window.Controls.Add(panel);
         }
 
-        public UserControl Control { get; }
-        public string Title { get; }
+        private UserControl Control { get; }
 
         public int Width
         {

@@ -51,17 +51,10 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2Environment
     {
-        private CoreWebView2Environment(string userDataFolder)
-        {
-            UserDataFolder = userDataFolder;
-        }
-
-        public string UserDataFolder { get; }
-
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null)
         {
             Directory.CreateDirectory(userDataFolder);
-            return Task.FromResult(new CoreWebView2Environment(userDataFolder));
+            return Task.FromResult(new CoreWebView2Environment());
         }
     }
 
@@ -84,7 +77,7 @@ namespace Microsoft.Web.WebView2.Core
 
         public CoreWebView2Settings Settings { get; } = new CoreWebView2Settings();
 
-        public string Source { get; private set; }
+        internal string Source { get; private set; }
 
         public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;

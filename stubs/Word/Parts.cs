@@ -276,9 +276,8 @@ namespace Microsoft.Office.Interop.Word
 
         public bool ShowHidden { get; set; }
 
-        public Bookmark this[object index] => index is int number
-            ? document.AllBookmarks.OrderBy(bookmark => bookmark.Name, StringComparer.OrdinalIgnoreCase).ElementAt(number - 1)
-            : document.AllBookmarks.First(bookmark => string.Equals(bookmark.Name, Convert.ToString(index), StringComparison.OrdinalIgnoreCase));
+        public Bookmark this[object name] => document.AllBookmarks
+            .First(bookmark => string.Equals(bookmark.Name, Convert.ToString(name), StringComparison.OrdinalIgnoreCase));
 
         public bool Exists(string name)
         {
