@@ -27,8 +27,14 @@ namespace IxreLin.Tests
             Assert.True(bridge.Call("insertCitationText", new { wordAnchorTag = Bridge.Tag(6), text = "Field 2", renderMode = "endnote" })["replaced"]);
             Assert.True(document.Bookmarks.Exists("_caf_s1_6"));
             document.Bookmarks["_caf_s1_6"].Delete();
+            Assert.True(bridge.Call("verifyCitationAnchor", new { wordAnchorTag = Bridge.Tag(6) })["found"]);
+            bridge.Call("selectCitationAnchor", new { wordAnchorTag = Bridge.Tag(6) });
+            Assert.Equal(0, bridge.Application.Selection.Range.Start);
+            Assert.True(bridge.Call("convertCitationAnchor", new { wordAnchorTag = Bridge.Tag(6), targetRenderMode = "footnote", renderedCitationText = "Field 3" })["converted"]);
+            document.Bookmarks["_caf_s1_6"].Delete();
             Assert.True(bridge.Call("deleteAnchor", new { wordAnchorTag = Bridge.Tag(6) })["deleted"]);
             Assert.Empty(document.Endnotes.Cast<object>());
+            Assert.Single(document.Footnotes.Cast<object>());
 
             document.Footnotes.Add(document.Range(0, 0), Type.Missing, "\u2063citation-agent-footnote:" + Bridge.Tag(7) + "\u2063Marked");
             Assert.Equal("Marked", bridge.Call("findAnchor", new { wordAnchorTag = Bridge.Tag(7) })["text"]);
