@@ -67,12 +67,10 @@ namespace Microsoft.Office.Interop.Word
 
     public class Fields : IEnumerable
     {
-        private readonly Range range;
         private readonly List<Field> fields;
 
         internal Fields(Range range)
         {
-            this.range = range;
             fields = range.Story.Document.AllFields
                 .Where(field => field.ResultAnchor.Story == range.Story && field.ResultAnchor.Start >= range.Start && field.ResultAnchor.End <= range.End)
                 .OrderBy(field => field.ResultAnchor.Start)
