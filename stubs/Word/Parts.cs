@@ -169,15 +169,18 @@ namespace Microsoft.Office.Interop.Word
             int position = at.Start;
             document.Replace(document.Main, position, position, "\u0002", null);
             var reference = new Range(document.Main, position, position + 1);
-            Note next = document.Notes
-                .Where(note => note.Story == story && note.ReferenceAnchor.Start > position)
-                .OrderBy(note => note.ReferenceAnchor.Start)
-                .FirstOrDefault();
+            Note next = InBodyOrder(document, story).FirstOrDefault(note => note.ReferenceAnchor.Start > position);
             int bodyStart = next == null ? story.Length : next.BodyAnchor.Start;
             document.Replace(story, bodyStart, bodyStart, text + "\r", null);
             var note = new Note(document, story, reference, new Range(story, bodyStart, bodyStart + text.Length));
             document.Notes.Add(note);
             return note;
+        }
+
+        /// <summary>The notes of one story, listed in the order of their reference marks.</summary>
+        internal static List<Note> InBodyOrder(Document document, Story story)
+        {
+            return document.Notes.Where(note => note.Story == story).OrderBy(note => note.ReferenceAnchor.Start).ToList();
         }
 
         internal Range Range => new Range(Story, BodyAnchor.Start, BodyAnchor.End, BodyAnchor);
@@ -210,8 +213,7 @@ namespace Microsoft.Office.Interop.Word
             return new Footnote(Note.Insert(document, document.FootnoteStory, range, Convert.ToString(text)));
         }
 
-        public IEnumerator GetEnumerator() => document.Notes.Where(note => note.Story == document.FootnoteStory)
-            .OrderBy(note => note.ReferenceAnchor.Start).Select(note => new Footnote(note)).ToList().GetEnumerator();
+        public IEnumerator GetEnumerator() => Note.InBodyOrder(document, document.FootnoteStory).Select(note => new Footnote(note)).GetEnumerator();
     }
 
     public class Footnote
@@ -243,8 +245,7 @@ namespace Microsoft.Office.Interop.Word
             return new Endnote(Note.Insert(document, document.EndnoteStory, range, Convert.ToString(text)));
         }
 
-        public IEnumerator GetEnumerator() => document.Notes.Where(note => note.Story == document.EndnoteStory)
-            .OrderBy(note => note.ReferenceAnchor.Start).Select(note => new Endnote(note)).ToList().GetEnumerator();
+        public IEnumerator GetEnumerator() => Note.InBodyOrder(document, document.EndnoteStory).Select(note => new Endnote(note)).GetEnumerator();
     }
 
     public class Endnote
