@@ -196,7 +196,7 @@ namespace IxreLin.Tests
             Assert.Equal(-1, bridge.Document.Range(52, 57).Font.Bold);
             Assert.Equal(-1, bridge.Document.Range(52, 57).Font.Italic);
 
-            Assert.True(bridge.Call("createOrReplaceBibliographyBlock", new { text = "Refs\nA. Other." })["updated"]);
+            Assert.True(bridge.Call("createOrReplaceBibliographyBlock", new { text = "Refs\r\n\r\nA. Other." })["updated"]);
             Assert.Equal("Body\rRefs\rA. Other.\r", bridge.Text);
             Assert.True(bridge.Call("findBibliographyBlock")["found"]);
             Assert.Equal(1, bridge.Call("deleteBibliographyBlock")["deletedCount"]);

@@ -426,6 +426,7 @@ namespace IxreLin.WordAddin.Beta.UI
 
                 var attached = ReferenceRangeForControl(document, control);
                 if (attached != null
+                    && selection.StoryType == attached.StoryType
                     && selection.Start <= attached.End
                     && selection.End >= attached.Start)
                 {
@@ -635,7 +636,13 @@ namespace IxreLin.WordAddin.Beta.UI
                 throw new InvalidOperationException(
                     "The current Word document does not have a readable DOCX file.");
             }
-            var bytes = File.ReadAllBytes(documentPath);
+            byte[] bytes;
+            using (var stream = new FileStream(documentPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var memory = new MemoryStream())
+            {
+                stream.CopyTo(memory);
+                bytes = memory.ToArray();
+            }
             string sha256;
             using (var hash = SHA256.Create())
             {
@@ -1052,7 +1059,7 @@ namespace IxreLin.WordAddin.Beta.UI
             EnsureCoreWriteEnabled();
             var document = RequireWritableDocument();
             var text = RequiredString(parameters, "bibliographyBlockText", "text", 200000).Trim();
-            text = Regex.Replace(text, "\\r?\\n+", "\r");
+            text = Regex.Replace(text, "(?:\\r?\\n)+", "\r");
             var matches = ContentControlsByExactTag(document, BibliographyTag);
             var entryFormats = OptionalBibliographyEntryFormats(parameters);
             Word.ContentControl control;
@@ -1457,6 +1464,12 @@ namespace IxreLin.WordAddin.Beta.UI
             Word.Document document,
             Dictionary<string, object> identity)
         {
+            var digest = RequiredString(identity, "binding_digest", null, 64).ToLowerInvariant();
+            if (!Regex.IsMatch(digest, "^[0-9a-f]{64}$"))
+            {
+                throw new InvalidOperationException(
+                    "The Word V2 identity binding digest is invalid.");
+            }
             WriteDocumentVariable(document, DocumentIdentityManagedIdVariable,
                 RequiredString(identity, "managed_document_id", null, 180));
             WriteDocumentVariable(document, DocumentIdentityBranchIdVariable,
@@ -1467,12 +1480,6 @@ namespace IxreLin.WordAddin.Beta.UI
                 RequiredString(identity, "version_id", null, 180));
             WriteDocumentVariable(document, DocumentIdentityRegistryRevisionIdVariable,
                 RequiredString(identity, "registry_revision_id", null, 180));
-            var digest = RequiredString(identity, "binding_digest", null, 64).ToLowerInvariant();
-            if (!Regex.IsMatch(digest, "^[0-9a-f]{64}$"))
-            {
-                throw new InvalidOperationException(
-                    "The Word V2 identity binding digest is invalid.");
-            }
             WriteDocumentVariable(document, DocumentIdentityBindingDigestVariable, digest);
         }
 
@@ -2303,7 +2310,7 @@ namespace IxreLin.WordAddin.Beta.UI
             foreach (Word.Paragraph paragraph in document.Paragraphs)
             {
                 var paragraphRange = paragraph.Range;
-                var styleRaw = Convert.ToString(paragraphRange.Style) ?? string.Empty;
+                var styleRaw = (paragraphRange.Style as Word.Style)?.NameLocal ?? string.Empty;
                 var outlineLevelValue = Convert.ToInt32(paragraph.OutlineLevel);
                 var isHeading = outlineLevelValue >= 1 && outlineLevelValue <= 9;
 

@@ -646,6 +646,7 @@ namespace IxreLin.WordAddin.Beta.UI
                 // RangesOverlap uses inclusive ends, so a cursor placed just after a reference
                 // mark still selects that citation.
                 if (reference != null &&
+                    selection.StoryType == reference.StoryType &&
                     selection.Start <= reference.End &&
                     selection.End >= reference.Start)
                 {
@@ -942,7 +943,15 @@ namespace IxreLin.WordAddin.Beta.UI
                 throw new InvalidOperationException(
                     "The current Word document does not have a readable DOCX file.");
             }
-            byte[] bytes = File.ReadAllBytes(path);
+            // Word keeps the open document's file with write access, so it is read with ReadWrite
+            // sharing; File.ReadAllBytes would fail with a sharing violation.
+            byte[] bytes;
+            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var memory = new MemoryStream())
+            {
+                stream.CopyTo(memory);
+                bytes = memory.ToArray();
+            }
             string sha256;
             using (SHA256 hash = SHA256.Create())
             {
@@ -1573,7 +1582,7 @@ namespace IxreLin.WordAddin.Beta.UI
             // lines disappear. For example, "Refs\r\n\r\nA" becomes "Refs\rA". Second-field
             // alignment then inserts tabs.
             string normalizedBibliography = AlignBibliographySecondFields(
-                Regex.Replace(bibliographyBlockText.Trim(), "\\r?\\n+", "\r"),
+                Regex.Replace(bibliographyBlockText.Trim(), "(?:\\r?\\n)+", "\r"),
                 bibliographyLayout);
             Word.ContentControl target;
             bool created = matches.Count == 0;
@@ -2090,6 +2099,16 @@ namespace IxreLin.WordAddin.Beta.UI
             Word.Document document,
             Dictionary<string, object> identity)
         {
+            // The digest is checked before any variable is written, so a bad one leaves the
+            // identity as it was. It is lowercased before the check, so uppercase hex is accepted
+            // and always stored in lowercase. It must be exactly 64 hex digits, a hex SHA-256.
+            string bindingDigest = RequiredString(identity, "binding_digest", null, 64)
+                .ToLowerInvariant();
+            if (!Regex.IsMatch(bindingDigest, "^[0-9a-f]{64}$"))
+            {
+                throw new InvalidOperationException(
+                    "The Word V2 identity binding digest is invalid.");
+            }
             WriteDocumentVariable(
                 document,
                 DocumentIdentityManagedIdVariable,
@@ -2110,15 +2129,6 @@ namespace IxreLin.WordAddin.Beta.UI
                 document,
                 DocumentIdentityRegistryRevisionIdVariable,
                 RequiredString(identity, "registry_revision_id", null, 180));
-            // The digest is lowercased before the check, so uppercase hex is accepted and always
-            // stored in lowercase. It must be exactly 64 hex digits, the length of a hex SHA-256.
-            string bindingDigest = RequiredString(identity, "binding_digest", null, 64)
-                .ToLowerInvariant();
-            if (!Regex.IsMatch(bindingDigest, "^[0-9a-f]{64}$"))
-            {
-                throw new InvalidOperationException(
-                    "The Word V2 identity binding digest is invalid.");
-            }
             WriteDocumentVariable(
                 document,
                 DocumentIdentityBindingDigestVariable,
@@ -3739,7 +3749,7 @@ namespace IxreLin.WordAddin.Beta.UI
             foreach (Word.Paragraph paragraph in document.Paragraphs)
             {
                 Word.Range range = paragraph.Range;
-                string style = Convert.ToString(range.get_Style()) ?? string.Empty;
+                string style = (range.get_Style() as Word.Style)?.NameLocal ?? string.Empty;
                 int outlineLevel = Convert.ToInt32(paragraph.OutlineLevel);
                 // Outline levels 1 to 9 are headings, and Word uses level 10 for body text, so
                 // only levels 1 to 9 get a heading_level.

@@ -1,5 +1,5 @@
 /*
- * STAND-IN for Word's Range, Font, Find and Paragraph (Microsoft.Office.Interop.Word): a range is
+ * STAND-IN for Word's Range, Font, Find, Paragraph and Style (Microsoft.Office.Interop.Word): a range is
  * (story, start, end) and follows edits as Document.Replace moves it. Not Word.
  */
 using System;
@@ -71,7 +71,7 @@ namespace Microsoft.Office.Interop.Word
 
         public object get_Style()
         {
-            return Story.ParagraphMark(Start).Style;
+            return new Style(Story.ParagraphMark(Start).Style);
         }
 
         public void SetRange(int start, int end)
@@ -251,5 +251,15 @@ namespace Microsoft.Office.Interop.Word
         {
             paragraph.Set(mark => mark.TabStops.Add(new KeyValuePair<float, WdTabAlignment>(position, (WdTabAlignment)alignment)));
         }
+    }
+
+    public class Style
+    {
+        internal Style(string nameLocal)
+        {
+            NameLocal = nameLocal;
+        }
+
+        public string NameLocal { get; }
     }
 }
