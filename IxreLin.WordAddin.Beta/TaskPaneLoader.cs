@@ -14,7 +14,7 @@ namespace IxreLin.WordAddin.Beta
         private const string UiAssemblyName = "IxreLin.WordAddin.Beta.UI";
         private const string ControlTypeName = "IxreLin.WordAddin.Beta.UI.IxreLinTaskPaneControl";
 
-        public static UserControl Create(Word::Application application)
+        public static UserControl Create(Word.Application application)
         {
             Assembly assembly = Assembly.Load(new AssemblyName(UiAssemblyName));
             Type controlType = assembly.GetType(ControlTypeName, throwOnError: true);
