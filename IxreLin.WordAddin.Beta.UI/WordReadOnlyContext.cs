@@ -131,7 +131,7 @@ namespace IxreLin.WordAddin.Beta.UI
         /// </summary>
         public WordReadOnlyContext(Word.Application application, bool coreWriteEnabled = false)
         {
-            this.application = application ?? throw new ArgumentNullException("application");
+            this.application = application ?? throw new ArgumentNullException(nameof(application));
             this.coreWriteEnabled = coreWriteEnabled;
         }
 
@@ -141,16 +141,15 @@ namespace IxreLin.WordAddin.Beta.UI
         /// </summary>
         public object Ready()
         {
-            Word.Document activeDocument;
             return new
             {
                 host = "Microsoft Word",
                 hostVersion = application.Version,
-                contract = "ixrelin.wordhost.v1",
+                contract = BridgeContract.Name,
                 mode = coreWriteEnabled ? "core_write_beta" : "read_only",
                 read_only = !coreWriteEnabled,
                 coreWriteEnabled = coreWriteEnabled,
-                hasDocument = TryGetActiveDocument(out activeDocument),
+                hasDocument = TryGetActiveDocument(out _),
             };
         }
 
@@ -2031,16 +2030,14 @@ namespace IxreLin.WordAddin.Beta.UI
                 {
                     return string.Empty;
                 }
-                string wordAnchorTag;
                 object payloadAnchorTag;
-                wordAnchorTag = Convert.ToString(payload.TryGetValue(
+                string wordAnchorTag = Convert.ToString(payload.TryGetValue(
                     "word_anchor_tag",
                     out payloadAnchorTag)
                         ? payloadAnchorTag
                         : null) ?? string.Empty;
-                string sessionId;
                 object payloadSessionId;
-                sessionId = Convert.ToString(payload.TryGetValue(
+                string sessionId = Convert.ToString(payload.TryGetValue(
                     "source_document_session_id",
                     out payloadSessionId)
                         ? payloadSessionId
@@ -2357,13 +2354,12 @@ namespace IxreLin.WordAddin.Beta.UI
             Word.Range insertionRange = document.Range(insertionPosition, insertionPosition);
             if (renderMode == "footnote")
             {
-                Word.Footnote successful = null;
+                Word.Footnote footnote = null;
                 try
                 {
                     // Passing Type.Missing as the reference lets Word use its automatic note
                     // number, and the text becomes the initial body.
-                    Word.Footnote footnote = document.Footnotes.Add(insertionRange, Type.Missing, text);
-                    successful = footnote;
+                    footnote = document.Footnotes.Add(insertionRange, Type.Missing, text);
                     WriteCitationNoteBody(
                         document,
                         new CitationNoteAnchor(footnote),
@@ -2379,12 +2375,12 @@ namespace IxreLin.WordAddin.Beta.UI
                     // Do not leave a partially initialized reference visible in
                     // Word if the hidden IxreLin anchor or identity cannot be
                     // established. The caller can then report failure cleanly.
-                    if (successful != null)
+                    if (footnote != null)
                     {
                         try
                         {
                             DeleteCitationNoteBookmark(document, wordAnchorTag);
-                            successful.Delete();
+                            footnote.Delete();
                         }
                         catch
                         {
@@ -2396,11 +2392,10 @@ namespace IxreLin.WordAddin.Beta.UI
             }
             else
             {
-                Word.Endnote successful = null;
+                Word.Endnote endnote = null;
                 try
                 {
-                    Word.Endnote endnote = document.Endnotes.Add(insertionRange, Type.Missing, text);
-                    successful = endnote;
+                    endnote = document.Endnotes.Add(insertionRange, Type.Missing, text);
                     WriteCitationNoteBody(
                         document,
                         new CitationNoteAnchor(endnote),
@@ -2412,12 +2407,12 @@ namespace IxreLin.WordAddin.Beta.UI
                 catch
                 {
                     // See the footnote branch for the rationale.
-                    if (successful != null)
+                    if (endnote != null)
                     {
                         try
                         {
                             DeleteCitationNoteBookmark(document, wordAnchorTag);
-                            successful.Delete();
+                            endnote.Delete();
                         }
                         catch
                         {
@@ -2553,20 +2548,20 @@ namespace IxreLin.WordAddin.Beta.UI
             }
             Word.Range body = note.Body;
             body.Text = text ?? string.Empty;
-            Word.Range field = body.Duplicate;
+            Word.Range fieldRange = body.Duplicate;
             // The field is written over the whole body, which is unhidden first so the visible
             // citation text shows in the note.
-            field.Font.Hidden = 0;
+            fieldRange.Font.Hidden = 0;
             if (citationFieldData != string.Empty)
             {
                 WriteCitationFieldOrText(
-                    field,
+                    fieldRange,
                     text ?? string.Empty,
                     citationFieldData);
                 return;
             }
             WriteLockedAddinField(
-                field,
+                fieldRange,
                 text ?? string.Empty,
                 CitationNoteIdentityFieldData(wordAnchorTag));
         }
@@ -2588,8 +2583,7 @@ namespace IxreLin.WordAddin.Beta.UI
                 var hex = new StringBuilder();
                 int buffer = 0;
                 int bits = 0;
-                string groups = packed.Groups[1].Value;
-                foreach (char character in groups)
+                foreach (char character in packed.Groups[1].Value)
                 {
                     // Each base32 character adds 5 bits, and a hex byte is emitted whenever 8 are
                     // available. 26 characters give 130 bits, which is 16 bytes with 2 bits left
@@ -3502,8 +3496,7 @@ namespace IxreLin.WordAddin.Beta.UI
                     // the first match.
                     if (occurrence < span.Occurrence)
                     {
-                        int nextStart = search.End;
-                        search.SetRange(nextStart, paragraphMarkOffset);
+                        search.SetRange(search.End, paragraphMarkOffset);
                     }
                 }
                 if (span.Formats.Contains("italic"))
