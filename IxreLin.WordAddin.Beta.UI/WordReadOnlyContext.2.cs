@@ -58,7 +58,7 @@ namespace IxreLin.WordAddin.Beta.UI
             {
                 hostAppName = "Microsoft Word",
                 hostVersion = application.Version,
-                activationProtocol = "ixrelin.wordhost.v1",
+                activationProtocol = BridgeContract.Name,
                 connectionMode = coreWriteEnabled ? "core_write_beta" : "read_only",
                 bridgeStarted = !coreWriteEnabled,
                 wordAutomationCoreWriteEnabled = coreWriteEnabled,
