@@ -12,7 +12,7 @@ using Xunit;
 
 namespace IxreLin.Tests
 {
-    /// <summary>Jobs 1-5: the add-in as the Office stand-in loads it, its pane, its page and the page's messages.</summary>
+    /// <summary>The add-in as the Office stand-in loads it, its pane, its page and the page's messages.</summary>
     public class AddInTests
     {
         private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();

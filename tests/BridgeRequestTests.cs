@@ -11,8 +11,8 @@ using Word = Microsoft.Office.Interop.Word;
 
 namespace IxreLin.Tests
 {
-    /// <summary>Jobs 6-17: bridge requests on a document, checked in the reply and in the document.</summary>
-    public class BridgeJobTests
+    /// <summary>Bridge requests on a document, checked in the reply and in the document.</summary>
+    public class BridgeRequestTests
     {
         private static readonly string Tag1 = Bridge.Tag(1);
         private static readonly string Tag2 = Bridge.Tag(2);
